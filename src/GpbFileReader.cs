@@ -1,0 +1,36 @@
+using System.IO;
+using Google.Protobuf;
+using Vector.Networkinterfaces.ConfigData.Device;
+
+namespace Vector.HardwareConfigurator.ConfigurationCommon
+{
+    public class GpbFileReader
+    {
+        /// <summary>
+        /// deviceConfig stays null if opening or parsing throws.
+        /// </summary>
+        public static void ReadFromFile(string path, out Config deviceConfig)
+        {
+            deviceConfig = null;
+            FileStream stream = File.Open(path, FileMode.Open);
+            var br = new BinaryReader(stream);
+            // Reads at most this many bytes; a longer file is cut off, and parsing then works on
+            // the truncated data.
+            const int bufferSize = 650000;
+            var inputBuffer = br.ReadBytes(bufferSize);
+
+            // The flag is static and shared, so it is reset before each parse; concurrent reads
+            // would interfere.
+            UnknownFieldSetExt.HasUnknownFields = false;
+
+            deviceConfig = Config.Parser.ParseFrom(inputBuffer);
+            stream.Close();
+            if (UnknownFieldSetExt.HasUnknownFields)
+            {
+                // Parsing succeeded, but unrecognised fields make the load fail instead of
+                // silently dropping data.
+                throw new UnknownFieldException();
+            }
+        }
+    }
+}
