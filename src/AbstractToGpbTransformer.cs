@@ -7,7 +7,6 @@ using System.Reflection;
 using Vector.Networkinterfaces.ConfigData.Device;
 using Vector.Networkinterfaces.ConfigData.Eth;
 using Vector.HardwareConfigurator.Model.AbstractDataModel;
-using Vector.HardwareConfigurator.Model.Converters;
 using TcpCommonServices;
 
 namespace Vector.HardwareConfigurator.ConfigurationCommon

@@ -226,7 +226,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
         public static Filter.FieldType Convert(HWC.Model.AbstractDataModel.Equal filter)
         {
             return Convert(
-                (Utils.FilterType)Enum.Parse(typeof(Utils.FilterType), filter.Field),
+                (HWC.Model.Utils.FilterType)Enum.Parse(typeof(HWC.Model.Utils.FilterType), filter.Field),
                 filter.Value);
         }
 
@@ -235,27 +235,27 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
         /// IPv6 field type.
         /// </summary>
         public static Filter.FieldType Convert(
-            Utils.FilterType type, string filterValue)
+            HWC.Model.Utils.FilterType type, string filterValue)
         {
             switch (type)
             {
-                case Utils.FilterType.EthFrameSourceMAC:
+                case HWC.Model.Utils.FilterType.EthFrameSourceMAC:
                     return Filter.FieldType.EthSourceMac;
-                case Utils.FilterType.EthFrameDestinationMAC:
+                case HWC.Model.Utils.FilterType.EthFrameDestinationMAC:
                     return Filter.FieldType.EthDestinationMac;
-                case Utils.FilterType.VLANPriority:
+                case HWC.Model.Utils.FilterType.VLANPriority:
                     return Filter.FieldType.VlanPriority;
-                case Utils.FilterType.VLANIDField:
+                case HWC.Model.Utils.FilterType.VLANIDField:
                     return Filter.FieldType.VlanId;
-                case Utils.FilterType.IPv4Source:
+                case HWC.Model.Utils.FilterType.IPv4Source:
                     return Filter.FieldType.Ipsource;
-                case Utils.FilterType.IPv4Destination:
+                case HWC.Model.Utils.FilterType.IPv4Destination:
                     return Filter.FieldType.Ipdestination;
-                case Utils.FilterType.IPProtocol:
+                case HWC.Model.Utils.FilterType.IPProtocol:
                     return Filter.FieldType.Ipprotocol;
                 // Only a valid IPv4 address gives the IPv4 type; an IPv6 address, an invalid
                 // string or an empty string gives the IPv6 type.
-                case Utils.FilterType.IPSourcePort:
+                case HWC.Model.Utils.FilterType.IPSourcePort:
                 {
                     System.Net.IPAddress address;
                     if (Utils.IsValidIpAddress(filterValue, out address))
@@ -275,7 +275,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                     }
                 }
 
-                case Utils.FilterType.IPDestinationPort:
+                case HWC.Model.Utils.FilterType.IPDestinationPort:
                 {
                     System.Net.IPAddress address;
                     if (Utils.IsValidIpAddress(filterValue, out address))
@@ -296,7 +296,8 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                 }
                 // Reverse conversion has no case for CustomfieldUnspecified, so a custom field
                 // does not round-trip and throws on the way back.
-                case Utils.FilterType.Customfield:
+                case HWC.Model.Utils.FilterType.Direction:
+                case HWC.Model.Utils.FilterType.Customfield:
                     return Filter.FieldType.CustomfieldUnspecified;
                 default:
                     throw new ArgumentException(
@@ -308,30 +309,30 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
         /// This is not the inverse of the forward map for every value: both IPv4 and IPv6 port
         /// types collapse into one model type each, and unlisted field types throw.
         /// </summary>
-        public static Utils.FilterType Convert(Filter.FieldType fieldType)
+        public static HWC.Model.Utils.FilterType Convert(Filter.FieldType fieldType)
         {
             switch (fieldType)
             {
                 case Filter.FieldType.VlanPriority:
-                    return Utils.FilterType.VLANPriority;
+                    return HWC.Model.Utils.FilterType.VLANPriority;
                 case Filter.FieldType.VlanId:
-                    return Utils.FilterType.VLANIDField;
+                    return HWC.Model.Utils.FilterType.VLANIDField;
                 case Filter.FieldType.EthSourceMac:
-                    return Utils.FilterType.EthFrameSourceMAC;
+                    return HWC.Model.Utils.FilterType.EthFrameSourceMAC;
                 case Filter.FieldType.EthDestinationMac:
-                    return Utils.FilterType.EthFrameDestinationMAC;
+                    return HWC.Model.Utils.FilterType.EthFrameDestinationMAC;
                 case Filter.FieldType.Ipsource:
-                    return Utils.FilterType.IPv4Source;
+                    return HWC.Model.Utils.FilterType.IPv4Source;
                 case Filter.FieldType.Ipdestination:
-                    return Utils.FilterType.IPv4Destination;
+                    return HWC.Model.Utils.FilterType.IPv4Destination;
                 case Filter.FieldType.Ipprotocol:
-                    return Utils.FilterType.IPProtocol;
+                    return HWC.Model.Utils.FilterType.IPProtocol;
                 case Filter.FieldType.Ipv4Source:
                 case Filter.FieldType.Ipv6Source:
-                    return Utils.FilterType.IPSourcePort;
+                    return HWC.Model.Utils.FilterType.IPSourcePort;
                 case Filter.FieldType.Ipv4Destination:
                 case Filter.FieldType.Ipv6Destination:
-                    return Utils.FilterType.IPDestinationPort;
+                    return HWC.Model.Utils.FilterType.IPDestinationPort;
                 default:
                     throw new ArgumentOutOfRangeException("fieldType", fieldType, null);
             }

@@ -258,8 +258,8 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                 {
                     var dirFilter = new Equal
                     {
-                        Field = nameof(FilterType.Dir),
-                        Value = (gpbRule.FilterTransmit ? Dir.TX : Dir.RX).ToString()
+                        Field = nameof(FilterType.Direction),
+                        Value = (gpbRule.FilterTransmit ? Dir.Tx : Dir.Rx).ToString()
                     };
 
                     filter.FilterOperators.Add(dirFilter);

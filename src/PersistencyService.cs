@@ -42,8 +42,8 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
         /// zero-padded to six digits, for example 012345-000678.
         /// </summary>
         private string DevicePath => Path.Combine(mPublicConfigurationPath, mXlApiService.HwType.ToString(), $"{this.mXlApiService.GetArticleNumber():d6}-{this.mXlApiService.GetSerialNumber():d6}");
-        private string DevicePathV2 => Path.Combine(DevicePath, @"v2\");
-        private string DevicePathV3 => Path.Combine(DevicePath, @"v3\");
+        private string DevicePathV2 => Path.Combine(DevicePath, "v2");
+        private string DevicePathV3 => Path.Combine(DevicePath, "v3");
 
         public PersistencyService(ITransformerService transformerService, IXlApiService xLApiService, IPluginApiService pluginApiService)
         {
