@@ -51,10 +51,8 @@ namespace Vector.HardwareConfigurator.Tests
         [Fact]
         public void WritingTheDeviceBacksTheModelUpAndWritesItsMessage()
         {
-            var model = mPersistencyService.ReadHardwareConfiguration();
-            model.Configurations.AddRange(TestModels.TwoPorts(new EthInterfaceA(), "Written").AbstractEthernetConfigurations);
-            var device = model.VectorInterfaceConfigurations.Single();
-            device.EthernetConfiguration = TestModels.TwoPorts(device).VectorInterfaceConfigurations.Single().EthernetConfiguration;
+            var device = new EthInterfaceA { ArticleNumber = mXlApiService.GetArticleNumber(), SerialNumber = mXlApiService.GetSerialNumber() };
+            var model = TestModels.TwoPorts(device, "Written");
 
             mPersistencyService.WriteHardwareConfiguration(model);
 
