@@ -276,7 +276,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                         case FieldType.Wlanframetype:
                             // Only the first byte of value and mask is used for this field.
                             fieldValueFilter.Value = gpbField.Value[0].ToString();
-                            fieldValueFilter.Mask = gpbField.Mask[0].ToString();
+                            fieldValueFilter.Mask = Utils.InvertMask(gpbField.Mask.ToByteArray())[0].ToString();
                             fieldValueFilter.Prefix = null;
                             break;
                         case FieldType.Ethtype:

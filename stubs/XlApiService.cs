@@ -13,7 +13,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
 {
     public class XlApiService : IXlApiService
     {
-        private readonly string mDeviceFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EthInterfaceStandIn");
+        private readonly string mDeviceFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "EthInterfaceStandIn");
 
         public XL_HWTYPE HwType { get; set; } = new XL_HWTYPE(PluginAPIService.HW_TYPES.First().HWType);
 

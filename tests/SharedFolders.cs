@@ -13,7 +13,7 @@ namespace Vector.HardwareConfigurator.Tests
 
     /// <summary>
     /// Keeps what the backup folder and the simulated devices' folder held before a test and puts
-    /// it back afterwards, so a test leaves nothing of its own there.
+    /// it back afterwards, so a test begins from empty folders and leaves nothing of its own there.
     /// </summary>
     public sealed class SharedFolders : IDisposable
     {
@@ -21,11 +21,19 @@ namespace Vector.HardwareConfigurator.Tests
             Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments)) ? Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             @"Vector\Hardware Configuration\");
 
-        public static readonly string DEVICE_FOLDER = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EthInterfaceStandIn");
+        public static readonly string DEVICE_FOLDER = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "EthInterfaceStandIn");
 
         private readonly Dictionary<string, Dictionary<string, (byte[], DateTime)>> mSnapshots = new[] { BACKUP_ROOT, DEVICE_FOLDER }.ToDictionary(
             folder => folder,
             folder => Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories).ToDictionary(f => f, f => (File.ReadAllBytes(f), File.GetLastWriteTime(f))) : null);
+
+        public SharedFolders()
+        {
+            foreach (var folder in mSnapshots.Keys.Where(Directory.Exists))
+            {
+                Directory.Delete(folder, true);
+            }
+        }
 
         public void Dispose()
         {

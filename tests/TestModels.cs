@@ -27,6 +27,7 @@ namespace Vector.HardwareConfigurator.Tests
                     new Equal { Field = "EthFrameSourceMAC", Value = "00:1A:2B:3C:4D:5E", Mask = "FF:FF:FF:00:00:00" },
                     new Equal { Field = "IPv4Source", Value = "10.1.2.0", Prefix = 24 },
                     new Equal { Field = "VLANIDField", Value = "10", Mask = "0xFFF" },
+                    new Equal { Field = "VLANPriority", Value = "5", Mask = "7" },
                     new Equal { Field = "IPSourcePort", Value = "80", Mask = "0xFFFF" },
                     new Equal { Field = "Direction", Value = "Tx" },
                     new Or { Ports = { new PortReference { PortRef = "p2" } } }

@@ -51,6 +51,7 @@ namespace Vector.HardwareConfigurator.Tests
                     (FieldType.SenderMac, "001A2B3C4D5E", "000000FFFFFF"),
                     (FieldType.SenderIpv4, "0A010200", "000000FF"),
                     (FieldType.VlanOuter, "000A", "F000"),
+                    (FieldType.VlanPriority, "05", "F8"),
                     (FieldType.SenderPort, "0050", "0000")
                 },
                 rule.Fields.Select(f => (f.Type, Hex(f.Value), Hex(f.Mask))));
@@ -87,6 +88,7 @@ namespace Vector.HardwareConfigurator.Tests
                     ("EthFrameSourceMAC", "00:1A:2B:3C:4D:5E", "FF:FF:FF:00:00:00", null),
                     ("IPv4Source", "10.1.2.0", "", (ushort?)24),
                     ("VLANIDField", "10", "4095", null),
+                    ("VLANPriority", "5", "7", null),
                     ("IPSourcePort", "80", "65535", null)
                 },
                 operators.OfType<Equal>().Select(e => (e.Field, e.Value, e.Mask, e.Prefix)));
