@@ -41,15 +41,13 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             // This is called before any lookup such as GetPortByRef or GetVLANByRef runs against
             // the configuration.
             hardwareConfiguration.PostLoadComplete();
-            // The port map is reset once per call, not per device, so when several devices are
-            // converted together the entries from earlier devices remain in it while later devices
-            // are processed.
-            mAbstractToGpbPortMap = new Dictionary<Port, Vector.Networkinterfaces.ConfigData.Net.Port>();
             List<Vector.Networkinterfaces.ConfigData.Device.Config> list = new List<Vector.Networkinterfaces.ConfigData.Device.Config>();
             foreach (var deviceInformation in vectorInterfaceConfigurations)
             {
-                // Virtual port and segment numbering restart for every device, so each device
-                // message numbers its own ports from 64 and its segments from 0.
+                // The port map and the virtual port and segment numbering restart for every device,
+                // so each device message holds only its own ports, numbers its virtual ports from 64
+                // and its segments from 0.
+                mAbstractToGpbPortMap = new Dictionary<Port, Vector.Networkinterfaces.ConfigData.Net.Port>();
                 mNextVirtualPortId = FIRST_VIRTUAL_PORT_ID_ON_DEVICE;
                 mNextSegmentId = 0;
                 list.Add(CreateVnConfiguration(deviceInformation));
@@ -267,7 +265,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                         {
                             var port = mRoot.GetPortByRef(portRef.PortRef);
                             // The indexer throws if the port was not mapped by CreatePorts for
-                            // this call.
+                            // this device.
                             gpbRule.PortID.Add(mAbstractToGpbPortMap[port].PortID);
                         }
                     }
@@ -520,9 +518,9 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                                     if (segment.LinkTransparency)
                                     {
                                         gpbSegment.LinkTransparency.Type = EnumMapping.Convert(segment.LTMasterSlave);
-                                        if (segment.LTMasterPort != null)
+                                        if (segment.LTMasterPort != null && mAbstractToGpbPortMap.TryGetValue(segment.LTMasterPort, out var gpbMasterPort))
                                         {
-                                            gpbSegment.LinkTransparency.MasterPortID = mAbstractToGpbPortMap[segment.LTMasterPort].PortID;
+                                            gpbSegment.LinkTransparency.MasterPortID = gpbMasterPort.PortID;
                                             // The slave is the first segment port other than the
                                             // master, and it is added only if it was mapped for
                                             // this device.
@@ -614,9 +612,8 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
 
             var abstractEthernetConfigurations = mRoot.AbstractEthernetConfigurations.ToList();
             // Segment numbering restarts at zero here so VLAN segment entries are numbered in the
-            // same walk order as the network segments. This loop counts every segment of every
-            // Ethernet configuration, while CreateNetConfiguration counts only the segments that
-            // touch this device.
+            // same walk order as the network segments. Like CreateNetConfiguration, this loop
+            // counts only the segments that touch this device.
             mNextSegmentId = 0;
             List<Vector.Networkinterfaces.ConfigData.Vlan.TableEntry> vlanTableEntries = new List<Vector.Networkinterfaces.ConfigData.Vlan.TableEntry>();
             foreach (var abstractEthernetConfiguration in abstractEthernetConfigurations)
@@ -638,6 +635,10 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
 
                 foreach (Vector.HardwareConfigurator.Model.AbstractDataModel.Segment segment in abstractEthernetConfiguration.Segments.EmptyIfNull())
                 {
+                    if (!segment.Ports.EmptyIfNull().Any(p => modelDeviceConfig.EthernetConfiguration?.EthChannels?.Any(c => c.PortRef == p.UniqueId) == true))
+                    {
+                        continue;
+                    }
                     Dictionary<VLAN, Vector.Networkinterfaces.ConfigData.Vlan.TableEntry> vlan2Vlan = new Dictionary<VLAN, Vector.Networkinterfaces.ConfigData.Vlan.TableEntry>();
                     var gpbSegment = new Vector.Networkinterfaces.ConfigData.Vlan.SegmentEntry()
                     {
@@ -648,9 +649,12 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                     foreach (Port port in segment.Ports.EmptyIfNull())
                     {
                         Vector.Networkinterfaces.ConfigData.Vlan.PortEntry gpbPort = null;
-                        // The indexer throws for a port that CreatePorts did not map, for example
-                        // a port whose channel belongs to another device.
-                        Vector.Networkinterfaces.ConfigData.Net.Port gpbNetPort = mAbstractToGpbPortMap[port];
+                        // A port that CreatePorts did not map, for example a port whose channel
+                        // belongs to another device, is skipped.
+                        if (!mAbstractToGpbPortMap.TryGetValue(port, out Vector.Networkinterfaces.ConfigData.Net.Port gpbNetPort))
+                        {
+                            continue;
+                        }
 
                         foreach (VLANMembership vlanMembership in port.VLANMemberships.EmptyIfNull())
                         {

@@ -12,11 +12,10 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
         public static void ReadFromFile(string path, out Config deviceConfig)
         {
             deviceConfig = null;
-            FileStream stream = File.Open(path, FileMode.Open);
+            using FileStream stream = File.OpenRead(path);
             var br = new BinaryReader(stream);
-            // Reads at most this many bytes; a longer file is cut off, and parsing then works on
-            // the truncated data.
-            const int bufferSize = 650000;
+            // Reads the whole file.
+            int bufferSize = (int)stream.Length;
             var inputBuffer = br.ReadBytes(bufferSize);
 
             // The flag is static and shared, so it is reset before each parse; concurrent reads

@@ -8,9 +8,9 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
     {
         public static void WriteToFile(string path, Config config)
         {
-            // FileMode.Create truncates an existing file. The stream is closed only on success, so
-            // a throw from serialization leaves it open.
-            FileStream stream = File.Open(path, FileMode.Create);
+            // FileMode.Create truncates an existing file. The stream is closed even when
+            // serialization or the write throws.
+            using FileStream stream = File.Open(path, FileMode.Create);
             var bw = new BinaryWriter(stream);
             bw.Write(config.ToByteArray());
             stream.Close();

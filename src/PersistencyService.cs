@@ -123,9 +123,6 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
         public void SaveToPublicFolder(HardwareConfiguration hardwareConfig)
         {
             string originalTitle = hardwareConfig.Title;
-            // If serialization throws, the next line is never reached, so the caller's model keeps
-            // the temporary title.
-            hardwareConfig.Title = $"Configured on {DateTime.Now:f}";
 
             string serialNumber = hardwareConfig.VectorInterfaceConfigurations.First().CompleteSerialNumber;
 
@@ -138,9 +135,16 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             // The name has one-second resolution, so two saves within the same second overwrite
             // each other.
             var serializationTargetFile = Path.Combine(serializationFolderPath, GenerateFileName());
-            Serialization.Serialize(hardwareConfig, serializationTargetFile);
-
-            hardwareConfig.Title = originalTitle;
+            // The caller's model gets its own title back, even when serialization throws.
+            hardwareConfig.Title = $"Configured on {DateTime.Now:f}";
+            try
+            {
+                Serialization.Serialize(hardwareConfig, serializationTargetFile);
+            }
+            finally
+            {
+                hardwareConfig.Title = originalTitle;
+            }
 
             RemoveOldConfigurations(serializationFolderPath);
         }

@@ -18,7 +18,12 @@ namespace Vector.HardwareConfigurator.Tests
             try
             {
                 GpbFileWriter.WriteToFile(path, config);
-                GpbFileReader.ReadFromFile(path, out Config read);
+                Config read;
+                // Another reader holds the file open meanwhile.
+                using (File.OpenRead(path))
+                {
+                    GpbFileReader.ReadFromFile(path, out read);
+                }
 
                 Assert.Equal(config, read);
             }

@@ -161,6 +161,42 @@ namespace Vector.HardwareConfigurator.Tests
         }
 
         [Fact]
+        public void EachDeviceMessageHoldsOnlyItsOwnSegmentsAndPorts()
+        {
+            var model = TestModels.TwoPorts(new EthInterfaceA());
+            var deviceB = new EthInterfaceB
+            {
+                EthernetConfiguration = new EthernetConfiguration
+                {
+                    EthChannels =
+                    {
+                        new EthChannel { UniqueID = "chB3", PhysicalPortNumber = 3, PortRef = "q1" },
+                        new EthChannel { UniqueID = "chB4", PhysicalPortNumber = 4, PortRef = "q2" }
+                    }
+                }
+            };
+            model.Configurations.Insert(1, deviceB);
+            var network = model.AbstractEthernetConfigurations.Single();
+            network.VLANs.Add(new VLAN { Name = "Spare", VLANId = 20, UniqueId = "v20" });
+            var shared = network.Segments[0];
+            (shared.SegmentType, shared.LinkTransparency, shared.LTMasterPortRef) = (SegmentEnumType.AutosarBypass, true, "p2");
+            shared.Ports.Add(new Port { Name = "Q2", UniqueId = "q2", VLANMemberships = { new VLANMembership { VLANRef = "v10" } } });
+            network.Segments.Insert(0, new Segment { Name = "OnlyB", Ports = { new Port { Name = "Q1", UniqueId = "q1", VLANMemberships = { new VLANMembership { VLANRef = "v10" } } } } });
+
+            var configs = mTransformer.TransformToGpbConfigurations(model);
+
+            var vlanA = configs[0].Vlan.Segment.Single();
+            Assert.Equal(configs[0].Network.Network.Single().Segment.Single().SegmentID, vlanA.SegmentID);
+            Assert.Equal(new uint[] { 10, 20 }, vlanA.Table.Select(t => t.VlanId));
+            Assert.Equal(new uint[] { 0, 1 }, vlanA.Table[0].PortID);
+            var segmentsB = configs[1].Network.Network.Single().Segment;
+            Assert.Equal(new uint[] { 3 }, segmentsB[1].Port.Select(p => p.PortID));
+            Assert.Equal((0u, 0), (segmentsB[1].LinkTransparency.MasterPortID, segmentsB[1].LinkTransparency.SlavePortID.Count));
+            Assert.Equal(new uint[] { 0, 1 }, configs[1].Vlan.Segment.Select(s => s.SegmentID));
+            Assert.Equal(new uint[] { 3 }, configs[1].Vlan.Segment[1].Table.Single(t => t.VlanId == 10).PortID);
+        }
+
+        [Fact]
         public void DeviceMessageWithoutHeaderOrOfANewerVersionRaisesAndAnUnknownHardwareTypeGivesNull()
         {
             Assert.Throws<ArgumentNullException>(() => mTransformer.TransformToAbstractConfiguration(new Config(), new XL_HWTYPE(201)));

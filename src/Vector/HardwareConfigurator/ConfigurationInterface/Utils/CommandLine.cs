@@ -115,10 +115,12 @@ namespace Vector.HardwareConfigurator.ConfigurationInterface.Utils
 
         private void CheckCaller()
         {
-            // This does not check for -1, so without "-caller" Caller becomes the first argument,
-            // or null for an empty array.
+            // Without "-caller" Caller stays null.
             int idxOfOption = IndexOfOption(CALLER_ARGUMENT);
-            Caller = GetNextArgument(idxOfOption);
+            if (idxOfOption != -1)
+            {
+                Caller = GetNextArgument(idxOfOption);
+            }
         }
 
         private void CheckHwIdentifier()
@@ -128,9 +130,9 @@ namespace Vector.HardwareConfigurator.ConfigurationInterface.Utils
             {
                 string arg = GetNextArgument(idxOfOption);
                 // Expects exactly "/device:NAME/hwIndex:N", with N of one to five digits. The
-                // index fits in an int, so int.Parse cannot overflow. A value that does not match
-                // leaves HwName empty and HwIndex 0.
-                MatchCollection matches = Regex.Matches(arg, @"^/device:(\w+)/hwIndex:(\d{1,5})$", RegexOptions.IgnoreCase);
+                // index fits in an int, so int.Parse cannot overflow. A value that does not match,
+                // or none at all, leaves HwName empty and HwIndex 0.
+                MatchCollection matches = Regex.Matches(arg ?? string.Empty, @"^/device:(\w+)/hwIndex:(\d{1,5})$", RegexOptions.IgnoreCase);
                 if (matches.Count == 1)
                 {
                     foreach (System.Text.RegularExpressions.Match match in matches)
