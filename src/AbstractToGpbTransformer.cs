@@ -423,6 +423,15 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             }
         }
 
+        /// <summary>
+        /// A segment belongs to a device message when one of its ports is on a channel of that
+        /// device. The network and VLAN steps both number only such segments.
+        /// </summary>
+        private bool TouchesDevice(Vector.HardwareConfigurator.Model.AbstractDataModel.Segment segment, VectorInterfaceConfiguration modelDeviceConfig)
+        {
+            return segment.Ports.EmptyIfNull().Any(p => modelDeviceConfig.EthernetConfiguration?.EthChannels?.Any(c => c.PortRef == p.UniqueId) == true);
+        }
+
         private bool CanUseRelay(Vector.HardwareConfigurator.Model.AbstractDataModel.Segment segment, VectorInterfaceConfiguration modelDeviceConfig)
         {
             // These are the channels of this device whose port belongs to the segment. Exactly two
@@ -474,7 +483,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                 {
                     // e.g. central configuration for all uplinks; two ethernet configurations exist in this scenario
                     // two ethernet configurations for separate uplink configurations; segments only exist in one ethernet configuration which is allowed twice in the g-p-b
-                    if (segment.Ports.EmptyIfNull().Any(p => modelDeviceConfig.EthernetConfiguration?.EthChannels?.Any(c => c.PortRef == p.UniqueId) == true))
+                    if (TouchesDevice(segment, modelDeviceConfig))
                     {
                         // The network is created lazily, so an Ethernet configuration with no
                         // segment on this device adds no network entry.
@@ -635,7 +644,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
 
                 foreach (Vector.HardwareConfigurator.Model.AbstractDataModel.Segment segment in abstractEthernetConfiguration.Segments.EmptyIfNull())
                 {
-                    if (!segment.Ports.EmptyIfNull().Any(p => modelDeviceConfig.EthernetConfiguration?.EthChannels?.Any(c => c.PortRef == p.UniqueId) == true))
+                    if (!TouchesDevice(segment, modelDeviceConfig))
                     {
                         continue;
                     }
