@@ -273,17 +273,17 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                     };
                     switch (gpbField.Type)
                     {
-                        case FieldType.Wlanframetype:
+                        case FieldType.Pcp:
                             // Only the first byte of value and mask is used for this field.
                             fieldValueFilter.Value = gpbField.Value[0].ToString();
                             fieldValueFilter.Mask = Utils.InvertMask(gpbField.Mask.ToByteArray())[0].ToString();
                             fieldValueFilter.Prefix = null;
                             break;
-                        case FieldType.Ethtype:
-                        case FieldType.Ctrotherethertype:
-                        case FieldType.Ctrbusoffrxerrorcntrassoc:
-                        case FieldType.Canidxlowerbound: 
-                        case FieldType.Canidxupperbound:
+                        case FieldType.EtherType:
+                        case FieldType.VlanOuter:
+                        case FieldType.VlanInner:
+                        case FieldType.SenderPort: 
+                        case FieldType.TargetPort:
                             // The stored bytes are big-endian. Reversing them lets BitConverter
                             // read them on a little-endian host: bytes 0x08 0x00 become 2048.
                             // Fewer than two bytes throws.
@@ -293,16 +293,16 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                             fieldValueFilter.Mask = BitConverter.ToUInt16(Utils.InvertMask(gpbField.Mask.ToByteArray().Reverse().ToArray()), 0).ToString();
                             fieldValueFilter.Prefix = null;
                             break;
-                        case FieldType.Ethsa:
-                        case FieldType.Ethda:
+                        case FieldType.SenderMac:
+                        case FieldType.TargetMac:
                             fieldValueFilter.Value = Utils.ToPrettyString(new System.Net.NetworkInformation.PhysicalAddress(gpbField.Value.ToByteArray()));
                             fieldValueFilter.Mask = Utils.ToPrettyString(new System.Net.NetworkInformation.PhysicalAddress(Utils.InvertMask(gpbField.Mask.ToByteArray())));
                             fieldValueFilter.Prefix = null;
                             break;
-                        case FieldType.Iptypeipsrc:
-                        case FieldType.Iptypeipdest:
-                        case FieldType.Iptypeaggregationaddress:
-                        case FieldType.Iptypedefaultgateway:
+                        case FieldType.SenderIpv4:
+                        case FieldType.TargetIpv4:
+                        case FieldType.SenderIpv6:
+                        case FieldType.TargetIpv6:
                             {
                                 fieldValueFilter.Value = new System.Net.IPAddress(gpbField.Value.ToByteArray()).ToString();
                                 var mask = Utils.InvertMask(gpbField.Mask.ToByteArray());
