@@ -82,7 +82,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
 
             gpbDeviceConfig.Header = new Header()
             {
-                Version = 1,
+                Version = GpbVersion.AppGpbVersion,
                 ApplicationName = "VEthConfig",
                 ApplicationVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion,
             };

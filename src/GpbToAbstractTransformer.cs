@@ -70,7 +70,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                 throw new ArgumentNullException(nameof(gpbDeviceConfiguration.Header));
             }
 
-            if (gpbDeviceConfiguration.Header.Version > 1u)
+            if (gpbDeviceConfiguration.Header.Version > GpbVersion.AppGpbVersion)
             {
                 throw new GpbVersion.GpbVersionException(gpbDeviceConfiguration.Header.Version);
             }
