@@ -150,8 +150,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             if (mask != null)
             {
                 // The model mask is stored inverted in the message.
-                var maskInverted = Utils.InvertMask(mask);
-                gpbField.Mask = Google.Protobuf.ByteString.CopyFrom(maskInverted);
+                gpbField.Mask = Google.Protobuf.ByteString.CopyFrom(Utils.InvertMask(mask));
             }
             else
             {
@@ -571,7 +570,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             {
                 var newTableEntry = new Vector.Networkinterfaces.ConfigData.Vlan.TableEntry()
                 {
-                    VlanId = (uint)vlan.VLANId,
+                    VlanId = vlan.VLANId,
                     Name = vlan.Name,
                     VpAll = true,
                     AdminMode = true
@@ -593,12 +592,12 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             // the given VLAN id.
             if (ingressBase.TagOnlyIfUntagged)
             {
-                gpbTagging.DefaultVlanId = (uint)ingressBase.Vlan.VLANId;
+                gpbTagging.DefaultVlanId = ingressBase.Vlan.VLANId;
             }
             else
             {
                 gpbTagging.AddTag = true;
-                gpbTagging.VlanId = (uint)ingressBase.Vlan.VLANId;
+                gpbTagging.VlanId = ingressBase.Vlan.VLANId;
             }
         }
 
@@ -638,7 +637,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                     vlanTableEntries.Add(new Vector.Networkinterfaces.ConfigData.Vlan.TableEntry()
                     {
                         Name = vlan.Name,
-                        VlanId = (uint)vlan.VLANId
+                        VlanId = vlan.VLANId
                     });
                 }
 
@@ -687,7 +686,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
 
                                     // config editor only exposes single untagging in the vlan table
                                     untag.UntagOne = true;
-                                    untag.VlanId = (uint)vlan.VLANId;
+                                    untag.VlanId = vlan.VLANId;
                                 }
 
                                 entry.PortID.Add(gpbNetPort.PortID);
@@ -769,8 +768,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                 Vector.Networkinterfaces.ConfigData.Net.Segment networkSegment = gpbDeviceConfig.Network?.Network?.Where(x => x.Name == abstractEthernetConfiguration.NetworkName)?.FirstOrDefault()?.Segment?.FirstOrDefault();
                 if (networkSegment != null)
                 {
-                    var segments = gpbDeviceConfig.Vlan.Segment.Where(x => x.SegmentID == networkSegment.SegmentID);
-                    var segment = segments.FirstOrDefault();
+                    var segment = gpbDeviceConfig.Vlan.Segment.FirstOrDefault(x => x.SegmentID == networkSegment.SegmentID);
                     if (segment != null)
                     {
                         foreach (var vlan in vlanTableEntries)

@@ -48,10 +48,9 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
         /// </summary>
         public static Type Get(Type t)
         {
-            Type ttemp;
-            if (ENUM_MAP.TryGetValue(t, out ttemp))
+            if (ENUM_MAP.TryGetValue(t, out Type counterpart))
             {
-                return ttemp;
+                return counterpart;
             }
             else
             {

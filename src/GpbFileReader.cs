@@ -15,15 +15,13 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             using FileStream stream = File.OpenRead(path);
             var br = new BinaryReader(stream);
             // Reads the whole file.
-            int bufferSize = (int)stream.Length;
-            var inputBuffer = br.ReadBytes(bufferSize);
+            var inputBuffer = br.ReadBytes((int)stream.Length);
 
             // The flag is static and shared, so it is reset before each parse; concurrent reads
             // would interfere.
             UnknownFieldSetExt.HasUnknownFields = false;
 
             deviceConfig = Config.Parser.ParseFrom(inputBuffer);
-            stream.Close();
             if (UnknownFieldSetExt.HasUnknownFields)
             {
                 // Parsing succeeded, but unrecognised fields make the load fail instead of

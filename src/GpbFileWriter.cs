@@ -13,7 +13,6 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             using FileStream stream = File.Open(path, FileMode.Create);
             var bw = new BinaryWriter(stream);
             bw.Write(config.ToByteArray());
-            stream.Close();
         }
     }
 }

@@ -349,16 +349,16 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                     switch (uplink)
                     {
                         case USBUplink _:
-                            (uplink as USBUplink).Filters.Add(filter);
+                            uplink.Filters.Add(filter);
                             break;
                         case VectorEthernetUplink _:
-                            (uplink as VectorEthernetUplink).Filters.Add(filter);
+                            uplink.Filters.Add(filter);
                             break;
                         case VLANUplink _:
-                            (uplink as VLANUplink).Filters.Add(filter);
+                            uplink.Filters.Add(filter);
                             break;
                         case MirrorUplink _:
-                            (uplink as MirrorUplink).Filters.Add(filter);
+                            uplink.Filters.Add(filter);
                             break;
                         default:
                             throw new ArgumentException();
