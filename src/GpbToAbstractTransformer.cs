@@ -129,9 +129,9 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
         }
 
 
-        private void ExtractVlan(HardwareConfiguration hardwareConfiguration, VlanConfig gpbvlan)
+        private void ExtractVlan(HardwareConfiguration hardwareConfiguration, VlanConfig gpbVlan)
         {
-            if (gpbvlan == null)
+            if (gpbVlan == null)
             {
                 return;
             }
@@ -146,7 +146,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                 return;
             }
 
-            foreach (var gpbSegmentEntry in gpbvlan.Segment)
+            foreach (var gpbSegmentEntry in gpbVlan.Segment)
             {
                 if (!gpbSegmentEntry.AdminMode)
                 {
@@ -211,18 +211,18 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                         };
                     }
 
-                    foreach (var untaggEntry in portEntry.Untag)
+                    foreach (var untagEntry in portEntry.Untag)
                     {
                         // Untag-always or untag-one sets a single port-wide egress untag. Any
                         // other entry instead marks the port's membership in the VLAN named by the
                         // entry as untagged.
-                        if (untaggEntry.UntagAlways || untaggEntry.UntagOne)
+                        if (untagEntry.UntagAlways || untagEntry.UntagOne)
                         {
                             port.EgressVLANConfiguration = new EgressVLANConfiguration() { EgressUntag = true, EgressUntagCount = 1 };
                         }
                         else
                         {
-                            var vlan = mGpbVlanId2AbstractVlanMap[untaggEntry.VlanId];
+                            var vlan = mGpbVlanId2AbstractVlanMap[untagEntry.VlanId];
                             var membership = port.VLANMemberships.First(v => v.VLANRef == vlan.UniqueId);
                             membership.EgressUntag = true;
                         }

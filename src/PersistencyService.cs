@@ -45,10 +45,10 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
         private string DevicePathV2 => Path.Combine(DevicePath, "v2");
         private string DevicePathV3 => Path.Combine(DevicePath, "v3");
 
-        public PersistencyService(ITransformerService transformerService, IXlApiService xLApiService, IPluginApiService pluginApiService)
+        public PersistencyService(ITransformerService transformerService, IXlApiService xlApiService, IPluginApiService pluginApiService)
         {
             mTransformerService = transformerService;
-            mXlApiService = xLApiService;
+            mXlApiService = xlApiService;
             mPluginApiService = pluginApiService;
         }
 

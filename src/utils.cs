@@ -204,9 +204,9 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             return true;
         }
 
-        public static bool IsValidMacAddress(string addressStr, out PhysicalAddress ip)
+        public static bool IsValidMacAddress(string addressStr, out PhysicalAddress mac)
         {
-            ip = null;
+            mac = null;
             if (string.IsNullOrWhiteSpace(addressStr))
             {
                 return false;
@@ -222,7 +222,7 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
             {
                 // PhysicalAddress.Parse on .NET Framework only accepts dashes and upper-case
                 // letters, so colons and lower case are normalised first.
-                ip = PhysicalAddress.Parse(addressStr?.Replace(':', '-').ToUpper());
+                mac = PhysicalAddress.Parse(addressStr?.Replace(':', '-').ToUpper());
                 return true;
             }
             catch (Exception)
@@ -243,9 +243,9 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
 
         public static byte[] Mac2ByteArray(string macStr)
         {
-            if (IsValidMacAddress(macStr, out PhysicalAddress ip))
+            if (IsValidMacAddress(macStr, out PhysicalAddress mac))
             {
-                return ip.GetAddressBytes();
+                return mac.GetAddressBytes();
             }
 
             return null;
