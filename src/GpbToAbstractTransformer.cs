@@ -349,14 +349,8 @@ namespace Vector.HardwareConfigurator.ConfigurationCommon
                     switch (uplink)
                     {
                         case USBUplink _:
-                            uplink.Filters.Add(filter);
-                            break;
                         case VectorEthernetUplink _:
-                            uplink.Filters.Add(filter);
-                            break;
                         case VLANUplink _:
-                            uplink.Filters.Add(filter);
-                            break;
                         case MirrorUplink _:
                             uplink.Filters.Add(filter);
                             break;
